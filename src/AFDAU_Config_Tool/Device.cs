@@ -16,6 +16,10 @@ namespace AFDAU_Config_Tool
         public string PartNumber;
         public string FirmwareVersion;
         public string VendorName;
+        /// <summary>
+        /// Id of the identification object last received; it is updated after subscribers run.
+        /// </summary>
+        public byte DeviceId;
 
         /// <summary>
         /// Raised once per identification object received, with that object's id byte.
@@ -25,6 +29,7 @@ namespace AFDAU_Config_Tool
         private void OnDeviceIdentificationChanged(byte id)
         {
             DeviceIdentifcationChanged?.Invoke(id);
+            DeviceId = id;
         }
         /// <summary>
         /// Versions up to and including 1.2.2 count as legacy; for example "v1.2-rc2" becomes 1.2.2
@@ -57,22 +62,22 @@ namespace AFDAU_Config_Tool
         {
             // Requests the basic identification set starting at the vendor name. Only vendor,
             // product code and revision are kept; other ids are ignored.
-            List<ModbusClient.ObjectId> lst = _modbus.ReadDeviceId(ModbusClient.Device.Identification.Category.BASIC, ModbusClient.Device.Identification.ObjectId.VENDOR_NAME);
+            List<ModbusClient.ObjectId> lst = _modbus.ReadDeviceId(ModbusClient.Device.Identification.Category.BASIC, (byte)ModbusClient.Device.Identification.ObjectIds.VENDOR_NAME);
             if (lst.Count() > 0)
             {
                 lst.ForEach(id =>
                 {
                     switch (id.id)
                     {
-                        case (byte)ModbusClient.Device.Identification.ObjectId.VENDOR_NAME:
+                        case (byte)ModbusClient.Device.Identification.ObjectIds.VENDOR_NAME:
                             VendorName = id.value;
                             OnDeviceIdentificationChanged(id.id);
                             break;
-                        case (byte)ModbusClient.Device.Identification.ObjectId.PRODUCT_CODE:
+                        case (byte)ModbusClient.Device.Identification.ObjectIds.PRODUCT_CODE:
                             PartNumber = id.value;
                             OnDeviceIdentificationChanged(id.id);
                             break;
-                        case (byte)ModbusClient.Device.Identification.ObjectId.MAJOR_MINOR_REVISION:
+                        case (byte)ModbusClient.Device.Identification.ObjectIds.SOFTWARE_VERSION:
                             FirmwareVersion = id.value;
                             OnDeviceIdentificationChanged(id.id);
                             break;

@@ -469,6 +469,7 @@ namespace AFDAU_Config_Tool
 
         private void SerialPortNameComboBox_Open(object sender, EventArgs e)
         {
+            PortsAvailableUpdater(false);
         }
 
         //This is the cooked version of attempting to connect to MODBUS.

@@ -2,7 +2,6 @@ using System;
 using static System.Diagnostics.Trace;
 using Modbus;
 using System.Windows;
-using System.Windows.Controls;
 using System.Text.Json.Serialization;
 
 #pragma warning disable IDE1006 // Naming Styles

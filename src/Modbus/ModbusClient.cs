@@ -511,7 +511,7 @@ namespace Modbus
                 MemoryStream log_buffer = new MemoryStream(); //Contents of transfered file/s
                 switch (log_sets[i].GetType())
                 {
-                    case LogSet.LogSetType.Events:
+                    case LogType.EVENT:
                         cmd = MB_CMD.VSTL_EV_CMD;
                         break;
                     default:

@@ -5,7 +5,6 @@ using System.Management;
 using System.Security.Cryptography;
 using static System.BitConverter;
 using static System.Diagnostics.Trace;
-using System.Windows.Media.Animation;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.NetworkInformation;
