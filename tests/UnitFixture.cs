@@ -13,11 +13,12 @@ namespace AFDAU_Config_Tool.Tests
     {
         public readonly string Tool;
         public readonly string Unit;
+        readonly string dir;
         readonly Process socat;
 
         public PtyPair()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "afdau-" + Guid.NewGuid().ToString("N"));
+            dir = Path.Combine(Path.GetTempPath(), "afdau-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Tool = Path.Combine(dir, "tool");
             Unit = Path.Combine(dir, "unit");
@@ -40,6 +41,7 @@ namespace AFDAU_Config_Tool.Tests
         {
             socat.Kill();
             socat.WaitForExit();
+            Directory.Delete(dir, true);
         }
     }
 
