@@ -33,8 +33,7 @@ namespace AFDAU_Config_Tool.Tests
             using (PtyPair pair = new PtyPair())
             {
                 SerialFrame tool = pair.Open<SerialFrame>();
-                SerialFrame unit = new SerialFrame { PortName = pair.Unit, DtrEnable = false, RtsEnable = false };
-                unit.Open();
+                SerialFrame unit = pair.Open<SerialFrame>(pair.Unit);
                 byte[] rx = new byte[64];
                 try
                 {

@@ -27,10 +27,10 @@ namespace AFDAU_Config_Tool.Tests
                 Thread.Sleep(50);
         }
 
-        /// <summary>A port on the tool's end, set up as MainWindow sets it up, less the modem lines a pty lacks.</summary>
-        public T Open<T>() where T : SerialFrame, new()
+        /// <summary>A port on one end (the tool's unless named), set up as MainWindow sets it up, less the modem lines a pty lacks.</summary>
+        public T Open<T>(string end = null) where T : SerialFrame, new()
         {
-            T port = new T { PortName = Tool };
+            T port = new T { PortName = end ?? Tool };
             port.DtrEnable = false;
             port.RtsEnable = false;
             port.Open();
