@@ -156,12 +156,12 @@ namespace AFDAU_Config_Tool
                 // combo box is put back to its previous item, or cleared if there was none.
                 if (rs232.Enabled && rs232.Type != PROTOCOL_TYPE.NONE)
                 {
+                    // Setting the selection from inside this handler raises SelectionChanged
+                    // again. The flag makes that nested call skip all handling, and the final
+                    // line then re-arms it.
+                    handle_selection_change = false;
                     if (e.RemovedItems.Count > 0)
                     {
-                        // Setting SelectedItem from inside this handler raises SelectionChanged
-                        // again. The flag makes that nested call skip all handling, and the final
-                        // line then re-arms it.
-                        handle_selection_change = false;
                         cb.SelectedItem = e.RemovedItems[0];
                     }
                     else
@@ -241,8 +241,8 @@ namespace AFDAU_Config_Tool
 
             // The sensor that was previously selected is always released first, even when the new
             // choice is later rejected. A rejected choice therefore leaves this input with no
-            // sensor.
-            if (e.RemovedItems.Count > 0)
+            // sensor. The nested call that clearing a rejected choice raises releases nothing.
+            if (handle_selection_change && e.RemovedItems.Count > 0)
             {
 
                 (e.RemovedItems[0] as DiscreteSensor).Input = DISCRETE_INPUTS.NONE;
@@ -254,7 +254,9 @@ namespace AFDAU_Config_Tool
                 // of each box is its DISCRETE_INPUTS value.
                 if (discrete_sesnsor.Input != DISCRETE_INPUTS.NONE)
                 {
+                    handle_selection_change = false;
                     cb.SelectedIndex = -1;
+                    handle_selection_change = true;
                     MessageBox.Show("This Discrete Sensor is already configured on another port", "Invalid Selection", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
@@ -271,7 +273,7 @@ namespace AFDAU_Config_Tool
 
             // As with the GPI boxes, the previous load cell is disabled before the new one is
             // checked, so a rejected pick leaves nothing enabled.
-            if (e.RemovedItems.Count > 0)
+            if (handle_selection_change && e.RemovedItems.Count > 0)
             {
                 (e.RemovedItems[0] as LegacyLoadCellProtocol).Enabled = false;
             }
@@ -282,7 +284,9 @@ namespace AFDAU_Config_Tool
 
                 if (ll.Enabled == true)
                 {
+                    handle_selection_change = false;
                     cb.SelectedIndex = -1;
+                    handle_selection_change = true;
                     MessageBox.Show("This Loadcell is already configured on another port", "Invalid Selection", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
@@ -646,7 +650,7 @@ namespace AFDAU_Config_Tool
             }
         }
 
-        public async void ResetConnection()
+        public async Task ResetConnection()
         {
             //Bodge and a half here
             if (modbus.IsOpen == false)
@@ -667,7 +671,7 @@ namespace AFDAU_Config_Tool
             // selections while an attempt is running are dropped.
             if (reconnect == null || (reconnect.IsCompleted && reconnect.Status != TaskStatus.Running && reconnect.Status != TaskStatus.WaitingToRun && reconnect.Status != TaskStatus.WaitingForActivation))
             {
-                reconnect = Task.Factory.StartNew(() => { ResetConnection(); });
+                reconnect = Task.Run(() => ResetConnection());
             }
         }
 
@@ -735,22 +739,27 @@ namespace AFDAU_Config_Tool
                 {
                     if (firmware_file.FileName != null)
                     {
+                        Stream firmware_stream = firmware_file.OpenFile();
                         this.InstallFirmwareButton.Content = "INSTALLING...";
                         this.SelectFirmwareButton.IsEnabled = false;
                         SelectFirmwareButton.Foreground = Brushes.Black;
                         this.InstallFirmwareButton.IsEnabled = false;
                         InstallFirmwareButton.Foreground = Brushes.Black;
-                        Stream firmware_stream = firmware_file.OpenFile();
                         // installer.Start runs synchronously here. The buttons are disabled before
-                        // it and restored after it. If it throws, they stay disabled and the
-                        // stream stays open.
-                        installer.Start(firmware_stream, LoadFirmware.FILE_TYPE.FIRMWARE);
-                        this.InstallFirmwareButton.Content = "INSTALL";
-                        this.SelectFirmwareButton.IsEnabled = true;
-                        SelectFirmwareButton.Foreground = Brushes.White;
-                        this.InstallFirmwareButton.IsEnabled = true;
-                        InstallFirmwareButton.Foreground = Brushes.White;
-                        firmware_stream.Close();
+                        // it and restored after it, and the stream closed, even if it throws.
+                        try
+                        {
+                            installer.Start(firmware_stream, LoadFirmware.FILE_TYPE.FIRMWARE);
+                        }
+                        finally
+                        {
+                            this.InstallFirmwareButton.Content = "INSTALL";
+                            this.SelectFirmwareButton.IsEnabled = true;
+                            SelectFirmwareButton.Foreground = Brushes.White;
+                            this.InstallFirmwareButton.IsEnabled = true;
+                            InstallFirmwareButton.Foreground = Brushes.White;
+                            firmware_stream.Close();
+                        }
                     }
                 }
             }
@@ -758,8 +767,9 @@ namespace AFDAU_Config_Tool
             {
                 HandleVModemException(ModbusClient.OperationType.WRITE, ex);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Unable to install firmware.\r\n" + ex.Message, "Error - Installation Failed", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -1277,11 +1287,12 @@ namespace AFDAU_Config_Tool
                 }
                 MemoryStream stream = new MemoryStream();
                 stream.Position = 0;
-                installer.Start(stream, LoadFirmware.FILE_TYPE.LOG_LS);
-                stream.Flush();
-                stream.Position = 0;
                 try
                 {
+                    installer.Start(stream, LoadFirmware.FILE_TYPE.LOG_LS);
+                    stream.Flush();
+                    stream.Position = 0;
+
                     // The log list header is a big-endian 16-bit file count, then one byte giving
                     // each entry's fixed length, then one byte that is skipped. The entry text
                     // starts at offset 4. With header bytes 0x00 0x03 0x10 xx, three entries of 16
@@ -1354,8 +1365,8 @@ namespace AFDAU_Config_Tool
         {
             try { 
                 // The device is only opened after the user confirms the warning about deleting
-                // files. Only a slave device failure is reported; other VModem codes are
-                // swallowed.
+                // files. A slave device failure is reported as a storage fault, other VModem
+                // codes by their code.
                 if (MessageBox.Show("Do not delete any files from the AFDAU device. Doing this could cause all configuration data to be permanently lost", "Warning!", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) == MessageBoxResult.OK)
                 {
                     modbus.OpenAFDAU();
@@ -1364,6 +1375,10 @@ namespace AFDAU_Config_Tool
                 if (ex1.ExceptionCode == VModemException.VModemExceptionCode.SLAVE_DEVICE_FAILURE)
                 {
                     MessageBox.Show("VModem Exception\r\nError Code: INTERNAL STORAGE FAULT", "VModem Exception", MessageBoxButton.OKCancel, MessageBoxImage.Hand);
+                }
+                else
+                {
+                    MessageBox.Show("Open Failed.\r\nError Code: " + ex1.ExceptionCode, "VModem Exception", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
         }
