@@ -277,6 +277,12 @@ namespace AFDAU_Config_Tool.Tests
                 unknown.SetDeviceID(device_id);
                 VModemException refused = Assert.Throws<VModemException>(() => modbus.RequestLogs(new List<LogSet> { unknown }));
                 Assert.Equal(VModemException.VModemExceptionCode.ILLEGAL_DATA_ADDRESS, refused.ExceptionCode);
+
+                LogSet boot = new LogSet("20261203_0600", LogType.BOOT);
+                boot.SetDeviceID(device_id);
+                boot.SaveLogBuffer(new MemoryStream(Encoding.ASCII.GetBytes("boot,ok\n")));
+                boot.SaveLogFile();
+                Assert.Equal("boot,ok\n", File.ReadAllText(folder + "/20261203_0600/boot_log.txt"));
             }
             finally
             {

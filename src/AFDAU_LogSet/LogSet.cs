@@ -37,9 +37,8 @@ namespace AFDAU_LogSet
                     file_name = "error_log.txt";
                     break;
 
-                // BOOT sets no file_name, so SaveLogFile would write into the folder path itself
-                // and fail.
                 case LogType.BOOT:
+                    file_name = "boot_log.txt";
                     break;
             }
         }
