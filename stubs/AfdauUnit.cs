@@ -29,6 +29,8 @@ namespace Stubs
         public ushort[] InputRegisters = new ushort[0];
         /// <summary>When set, the status the unit gives at the end of a write instead of its own.</summary>
         public byte? WriteStatus;
+        /// <summary>When set, the unit stops a file it sends before its EOF frame.</summary>
+        public bool DropEof;
         public bool OpenRequested;
 
         const byte ACK = 0x05;
@@ -227,6 +229,12 @@ namespace Stubs
                     Send(new byte[] { (byte)MB_CMD.VS_EOF }.Concat(BitConverter.GetBytes(data.Length)).Concat(BitConverter.GetBytes(crc)).Append(status));
                     return status == 0xFF ? data : null;
                 }
+                else
+                {
+                    // A new request ends the write the tool gave up.
+                    Answer(frame);
+                    return null;
+                }
             }
         }
 
@@ -257,7 +265,8 @@ namespace Stubs
                 if (answer[0] == (byte)MB_CMD.VS_POS)
                     position = BitConverter.ToInt32(answer, 1);
             }
-            Send(new byte[] { (byte)MB_CMD.VS_EOF }.Concat(BitConverter.GetBytes(data.Length)).Concat(BitConverter.GetBytes(Crc32(data))).Append((byte)0xFF));
+            if (!DropEof)
+                Send(new byte[] { (byte)MB_CMD.VS_EOF }.Concat(BitConverter.GetBytes(data.Length)).Concat(BitConverter.GetBytes(Crc32(data))).Append((byte)0xFF));
         }
 
         /// <summary>

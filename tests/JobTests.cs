@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using AFDAU_LogSet;
 using Checksum;
 using Modbus;
@@ -48,6 +49,13 @@ namespace AFDAU_Config_Tool.Tests
             BitConverter.GetBytes(Crc32(app)).CopyTo(image, 24);
             app.CopyTo(image, 128);
             return image;
+        }
+
+        /// <summary>A file whose contents can be checked but not read in chunks, as a failing disk gives.</summary>
+        class UnreadableStream : MemoryStream
+        {
+            public UnreadableStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => throw new IOException("Device not ready");
         }
 
         static string Text(Stream stream)
@@ -120,6 +128,11 @@ namespace AFDAU_Config_Tool.Tests
             Assert.Equal(ModbusClient.TransferStatus.Failed, status);
             Assert.Equal("Error 0x01: Unsuccessful write, application error detected", message);
             Assert.Equal(image, unit.Firmware);
+
+            message = WithCompletion(() => modbus.SendFirmware(new UnreadableStream(Image(7, 0x00030003, 200))), out status);
+            Assert.Equal(ModbusClient.TransferStatus.Failed, status);
+            Assert.Contains("Device not ready", message);
+            Assert.Equal(image, unit.Firmware);
         }
 
         [Fact]
@@ -158,6 +171,22 @@ namespace AFDAU_Config_Tool.Tests
             message = WithCompletion(() => modbus.LegacyReadConfig(legacy), out status);
             Assert.Equal((ModbusClient.TransferStatus.Success, "Read Complete"), (status, message));
             Assert.Equal(json, Text(legacy));
+
+            // A unit that stops before its EOF frame: both reads give up instead of waiting on.
+            unit.DropEof = true;
+            try
+            {
+                foreach (Action<Stream> read in new Action<Stream>[] { modbus.ReadConfig, modbus.LegacyReadConfig })
+                {
+                    Task<Exception> reading = Task.Run(() => Record.Exception(() => read(new MemoryStream())));
+                    Assert.True(reading.Wait(10000));
+                    Assert.Equal(VModemException.VModemExceptionCode.GATEWAY_TARGET_DEVICE_FAILED_TO_RESPOND, Assert.IsType<VModemException>(reading.Result).ExceptionCode);
+                }
+            }
+            finally
+            {
+                unit.DropEof = false;
+            }
 
             ConfigProtocolModel model = new ConfigProtocolModel();
             model.LoadJson(Text(stream));

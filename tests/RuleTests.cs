@@ -51,6 +51,11 @@ namespace AFDAU_Config_Tool.Tests
                     tool.Send(new byte[] { 0x42 }, 1);
                     Assert.Equal(1, unit.Receive(rx, rx.Length, 1000));
                     Assert.Equal(0x42, rx[0]);
+
+                    // A buffer longer than the count: only the counted bytes go, under their own CRC.
+                    tool.Send(new byte[] { 0x43, 0x99 }, 1);
+                    Assert.Equal(1, unit.Receive(rx, rx.Length, 1000));
+                    Assert.Equal(0x43, rx[0]);
                 }
                 finally
                 {

@@ -661,12 +661,14 @@ namespace Modbus
             }
             Send(valid_Pdu, valid_Pdu.Count());
             int cur_pos = 0;
+            Stopwatch sw = Stopwatch.StartNew();
             while (true)
             {
-                // The loop only leaves on an EOF frame or a final log-list frame. If neither
-                // arrives, it keeps polling.
+                // The loop leaves on an EOF frame or a final log-list frame, and throws once the
+                // device has sent nothing for VSTREAM_WindowTimeoutMS.
                 if (BytesToRead > 0)
                 {
+                    sw.Restart();
                     if (Receive(res_pdu, res_pdu.Length, RX_TIMEOUT) > 0)
                     {
                         Console.WriteLine("Received data from AFDAU");
@@ -759,6 +761,10 @@ namespace Modbus
                         }
                     }
                 }
+                else if (sw.ElapsedMilliseconds > Constants.VSTREAM_WindowTimeoutMS)
+                {
+                    throw new VModemException(VModemException.VModemExceptionCode.GATEWAY_TARGET_DEVICE_FAILED_TO_RESPOND);
+                }
             }
         }
         public void ReadFile(Stream file, byte command)
@@ -779,10 +785,12 @@ namespace Modbus
                     int length = BitConverter.ToInt32(header_res, 0);
                     Send(valid_Pdu, valid_Pdu.Count());
                     int cur_pos = 0;
+                    Stopwatch sw = Stopwatch.StartNew();
                     while (true)
                     {
                         if (BytesToRead > 0)
                         {
+                            sw.Restart();
                             if (Receive(res_pdu, res_pdu.Length, RX_TIMEOUT) > 0)
                             {
                                 if (res_pdu[0] == (byte)MB_CMD.VS_DAT)
@@ -813,6 +821,10 @@ namespace Modbus
                                 else if (res_pdu[0] == (byte)MB_CMD.VS_EOF)
                                     break;
                             }
+                        }
+                        else if (sw.ElapsedMilliseconds > Constants.VSTREAM_WindowTimeoutMS)
+                        {
+                            throw new VModemException(VModemException.VModemExceptionCode.GATEWAY_TARGET_DEVICE_FAILED_TO_RESPOND);
                         }
                     }
                     /*Checksum*/
@@ -1012,9 +1024,9 @@ namespace Modbus
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-
+                            OnTransferComplete(TransferStatus.Failed, crc, 0, "Error: " + ex.Message);
                         }
                     }
                     else

@@ -166,6 +166,7 @@ namespace Modbus
                     }
                     catch (Exception)
                     {
+                        ResetRxBuffer();
                         return 0;                    
                     }
 
@@ -199,9 +200,8 @@ namespace Modbus
             Array.Copy(data, buffer, data_length); data_length += 2;
             // Calculate CRC
             crc16.Initialize();
-            // The CRC runs over all of data, not just data_length bytes, so callers should pass an
-            // array exactly data_length long or the checksum will not match the payload sent.
-            for (int i = 0; i < data.Length; i++)
+            // The CRC runs over the data_length bytes sent, even when data is a longer array.
+            for (int i = 0; i < data_length - 2; i++)
             {
                 crc16.ComputeNext(data[i]);
             }
