@@ -13,18 +13,18 @@ namespace Checksum
         public uint Init { get; }
         public bool Refin { get; }
         public bool Refout { get; }
-        public uint Xorot { get; }
+        public uint Xorout { get; }
 
         private uint Reg;
 
-        public CRC(int size, uint poly, uint init, bool refin, bool refout, uint xorot)
+        public CRC(int size, uint poly, uint init, bool refin, bool refout, uint xorout)
         {
             this.Size = size;
             this.Poly = poly;
             this.Init = init;
             this.Refin = refin;
             this.Refout = refout;
-            this.Xorot = xorot;
+            this.Xorout = xorout;
 
             this.Reg = init;
         }
@@ -60,13 +60,13 @@ namespace Checksum
         public void ComputeNext(byte _byte)
         {
             // Moves the input byte to the top of the register so its MSB lines up with topbit.
-            this.Reg = this.Reg ^ ((uint)(((uint)(this.Refin ? this.Reflect(_byte, 8) : (uint)_byte)) << (this.Size - 8)));
+            this.Reg = this.Reg ^ ((this.Refin ? this.Reflect(_byte, 8) : _byte) << (this.Size - 8));
             uint topbit = BITMASK(this.Size - 1);
             for (int ii = 0; ii < 8; ++ii)
             {
                 if ((this.Reg & topbit) != 0)
                 {
-                    this.Reg = ((uint)(this.Reg << 1)) ^ this.Poly;
+                    this.Reg = (this.Reg << 1) ^ this.Poly;
                 } 
                 else
                 {
@@ -80,11 +80,11 @@ namespace Checksum
         {
             if (this.Refout)
             {
-                return ((uint)(this.Xorot ^ Reflect(this.Reg, this.Size)));
+                return this.Xorout ^ Reflect(this.Reg, this.Size);
             }
             else
             {
-                return (uint)(this.Reg ^ this.Xorot);
+                return this.Reg ^ this.Xorout;
             }
         }
         public void Initialize() { this.Reg = this.Init; }

@@ -69,12 +69,10 @@ namespace FileType
             // Standard reflected CRC-32 settings: polynomial 0x04C11DB7, init and final XOR
             // 0xFFFFFFFF.
             crc32 = new CRC(32, 0x04c11db7, 0xffffffff, true, true, 0xffffffff);
-            byte[] buffer = new byte[28];
+            byte[] buffer = new byte[HEADER_SIZE];
             // The stream must be positioned at 0. A short read is not detected, and the buffer
             // keeps zeros.
             fw.Read(buffer, 0, HEADER_SIZE);
-
-            int txIndex = HEADER_SIZE;
 
             uint firmware_size;
             uint crc32_file;
@@ -86,8 +84,7 @@ namespace FileType
             crc32_file = BitConverter.ToUInt32(buffer, CRC32Attr.Position);
             firmware_size = BitConverter.ToUInt32(buffer, FirmwareSizeAttr.Position);
 
-            if ((txIndex != HEADER_SIZE)
-                || (header_version != HEADER_VERSION))
+            if (header_version != HEADER_VERSION)
             {
                 throw new InvalidDataException();
             }
@@ -104,7 +101,7 @@ namespace FileType
             while (sf.Position < sf.Length)
             {
                 byte this_byte = (byte)sf.ReadByte();
-                this.crc32.ComputeNext((byte)this_byte);
+                this.crc32.ComputeNext(this_byte);
             }
 
             if (crc32.GetChecksum() != crc32_file)
