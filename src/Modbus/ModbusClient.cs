@@ -33,7 +33,7 @@ namespace Modbus
         public bool DiagnosticStreamActive { get; set; }
 
         private byte[] firmware_header = { (byte)MB_CMD.VSF_CMD };
-        private char[] logs_s;
+        private char[] log_name;
         private int log_count;
         private bool monitor_closing;
         private CancellationTokenSource cts;
@@ -165,7 +165,7 @@ namespace Modbus
                 // begins on a fresh stream frame.
                 DiscardInBuffer();
                 /*Construct and send the start stream telemetry command*/
-                byte[] start_stream = { (byte)0x47, (byte)0x01, 0x00 };
+                byte[] start_stream = { (byte)MB_CMD.VMDS_CMD, 0x01, 0x00 };
                 Send(start_stream, start_stream.Count());
                 /* CancellationTokenSource provides the CancellationToken that is handed to
                  * the listener queued on the ThreadPool, which runs the stream listener function
@@ -182,7 +182,7 @@ namespace Modbus
             {
                 DiscardInBuffer();
 
-                byte[] stop_stream = { (byte)0x47, (byte)0x00, 0x00 };
+                byte[] stop_stream = { (byte)MB_CMD.VMDS_CMD, 0x00, 0x00 };
                 Send(stop_stream, stop_stream.Count());
                 DiscardInBuffer();
             }
@@ -200,7 +200,7 @@ namespace Modbus
                 PortMonitorStreamActive = true;
                 monitor_closing = false;
                 DiscardInBuffer();
-                byte[] start_stream = { (byte)MB_CMD.VMPM_CMD, (byte)0x01, 0x00 };
+                byte[] start_stream = { (byte)MB_CMD.VMPM_CMD, 0x01, 0x00 };
                 Send(start_stream, start_stream.Count());
                 /* CancellationTokenSource provides the CancellationToken that is handed to
                  * the listener queued on the ThreadPool, which runs the stream listener function
@@ -221,7 +221,7 @@ namespace Modbus
                 // StartPortMonitorStream clears it again.
                 monitor_closing = true;
 
-                byte[] stop_stream = { (byte)MB_CMD.VMPM_CMD, (byte)0x00, 0x00 };
+                byte[] stop_stream = { (byte)MB_CMD.VMPM_CMD, 0x00, 0x00 };
                 Send(stop_stream, stop_stream.Count());
                 DiscardInBuffer();
             }
@@ -417,9 +417,8 @@ namespace Modbus
                         return;
                     }
 
-                    // Only frames that start with 0x47, the value of VMDS_CMD, are parsed; other
-                    // frames are skipped.
-                    if (bytes_read > 0 && response[0] == 0x47)
+                    // Only frames that start with VMDS_CMD are parsed; other frames are skipped.
+                    if (bytes_read > 0 && response[0] == (byte)MB_CMD.VMDS_CMD)
                     {
                         int i = 3;
                         while (i < bytes_read)
@@ -522,32 +521,32 @@ namespace Modbus
                 {
                     last_log = false;
                 }
-                // BuildCommandArray reads logs_s, so the name must be stored before the command is
+                // BuildCommandArray reads log_name, so the name must be stored before the command is
                 // built.
-                logs_s = log_sets[i].Name.ToCharArray();
+                log_name = log_sets[i].Name.ToCharArray();
                 byte[] command_array = BuildCommandArray((byte)cmd);
                 SendCommand(log_buffer, cmd, command_array, last_log);
                 log_sets[i].SaveLogBuffer(log_buffer);
                 log_sets[i].SaveLogFile();
 
                 // Update loading bar progress
-                float logrequestprogress = ((float)i / (float)log_sets.Count) * 100;
+                float logrequestprogress = ((float)i / log_sets.Count) * 100;
                 OnTransferProgressChanged((int)logrequestprogress);
 
             }
         }
         public byte[] BuildCommandArray(byte command)
         {
-            // The command is always 125 bytes, matching the size of a data frame in SendFile: 1 +
-            // 4 + 2 + 1 header bytes plus 117 data bytes.
-            byte[] command_array = new byte[125]; 
+            // The command is always VMODEM_MaxPDUSize (125) bytes, matching the size of a data
+            // frame in SendFile: 1 + 4 + 2 + 1 header bytes plus 117 data bytes.
+            byte[] command_array = new byte[Constants.VMODEM_MaxPDUSize]; 
             command_array[0] = command;
             if(command == (byte)MB_CMD.VSTL_EV_CMD)
             {
                 // For event logs, byte 1 is set to 1 and the ASCII log name starts at byte 2. A
                 // name longer than 123 bytes makes Array.Copy throw.
                 command_array[1] = 1; 
-                Array.Copy(Encoding.ASCII.GetBytes(logs_s), 0, command_array, 2, Encoding.ASCII.GetByteCount(logs_s));
+                Array.Copy(Encoding.ASCII.GetBytes(log_name), 0, command_array, 2, Encoding.ASCII.GetByteCount(log_name));
             }
             return command_array;
         }
@@ -582,7 +581,6 @@ namespace Modbus
             // 9.
             UInt32 crc_expected = BitConverter.ToUInt32(res_pdu, 5);
             UInt32 file_length_expected = BitConverter.ToUInt32(res_pdu, 1);
-            byte status = res_pdu[9];
             // CRC-32 with the 0x04C11DB7 polynomial: all-ones initial value, reflected input and
             // output, and a final XOR with all ones. The device and SendFile use the same
             // parameters.
@@ -672,10 +670,7 @@ namespace Modbus
                     if (Receive(res_pdu, res_pdu.Length, RX_TIMEOUT) > 0)
                     {
                         Console.WriteLine("Received data from AFDAU");
-                        byte What_Is_Thou = 0;
-                        What_Is_Thou = res_pdu[0];
-
-                        switch (What_Is_Thou)
+                        switch (res_pdu[0])
                         {
                             case (byte)MB_CMD.VSLS_CMD:
                                 //Get Pos location 
@@ -701,7 +696,7 @@ namespace Modbus
 
                                 // Example: byte 1 = 0x10 and byte 2 = 0x01 give a total of 0x0110
                                 // = 272; with cur_pos at 68 that reports 25.
-                                float progress_pos = ((float)cur_pos / (float)((loc_lsb << 8 | loc_msb))) * 100;
+                                float progress_pos = ((float)cur_pos / (loc_lsb << 8 | loc_msb)) * 100;
                                 OnTransferProgressChanged((int)progress_pos);
                                 // A non-zero end byte means more frames follow.
                                 if(end >= 1) 
@@ -830,7 +825,6 @@ namespace Modbus
                     /*Checksum*/
                     UInt32 crc_expected = BitConverter.ToUInt32(res_pdu, 5);
                     UInt32 file_length_expected = BitConverter.ToUInt32(res_pdu, 1);
-                    byte status = res_pdu[9];
                     CRC upgrade_file_checksum = new CRC(32, 0x04C11DB7, 0xFFFFFFFF, true, true, 0xFFFFFFFF);
                     int file_length = (int)file.Length;
                     file.Position = 0;
@@ -873,7 +867,7 @@ namespace Modbus
             crc = upgrade_file_checksum.GetChecksum();
             file.Position = 0;
             IEnumerable<byte> vs_file_length = BitConverter.GetBytes((int)file.Length);
-            byte[] valid_Pdu = new byte[] { (byte)MB_CMD.VS_DAT };
+            byte[] data_Pdu = new byte[] { (byte)MB_CMD.VS_DAT };
             byte[] end_Pdu = new byte[] { (byte)MB_CMD.VS_EOF };
             IEnumerable<byte> send_file_header = firmware_header.Concat(vs_file_length);
             byte[] res_pdu = new byte[253];
@@ -896,7 +890,7 @@ namespace Modbus
                     {
                         int next_addr = 0;
                         short length = 0;
-                        byte[] data = new byte[117];
+                        byte[] data = new byte[Constants.VDAT_MaxPacketSize];
 
                         bool canRead = true;
                         int write_count = 0;
@@ -909,11 +903,11 @@ namespace Modbus
                                 // Data goes out in bursts of up to 5 chunks. The fifth chunk
                                 // carries end = 1, and no more is read until a 0xC2 0x05 reply
                                 // resets write_count.
-                                if (canRead == true && write_count < 5)
+                                if (canRead == true && write_count < Constants.VSTREAM_WindowSize)
                                 {
                                     // Chunks are at most 117 bytes, so a frame is 1 + 4 + 2 + 1 +
                                     // 117 = 125 bytes.
-                                    length = (short)file.Read(data, 0, 117);
+                                    length = (short)file.Read(data, 0, Constants.VDAT_MaxPacketSize);
                                     if (length > 0)
                                     {
                                         IEnumerable<byte> next_addr_b = BitConverter.GetBytes(next_addr);
@@ -925,7 +919,7 @@ namespace Modbus
                                             write_num++;
                                             end = 0x01;
                                         }
-                                        IEnumerable<byte> data_b = valid_Pdu.Concat(next_addr_b).Concat(length_b)
+                                        IEnumerable<byte> data_b = data_Pdu.Concat(next_addr_b).Concat(length_b)
                                             .Append(end).Concat(data.Take(length));
                                         
                                         Send(data_b.ToArray(), data_b.Count());
@@ -951,7 +945,7 @@ namespace Modbus
                                         canRead = false;
                                     }
                                 }
-                                else if (sw.ElapsedMilliseconds > 5000) 
+                                else if (sw.ElapsedMilliseconds > Constants.VSTREAM_WindowTimeoutMS) 
                                 {
                                     OnTransferComplete(TransferStatus.Failed, crc, 0, "Error 0x03: Timout occurred - no response from the device");
                                     break;
@@ -1062,7 +1056,7 @@ namespace Modbus
                         /*If the response is not an exception pdu, proceed*/
                         if (response[0] != (byte)(response[0] | 0x80))
                         {
-                            if (response[0] == (byte)0x2B && response[1] == 0x0E)
+                            if (response[0] == 0x2B && response[1] == 0x0E)
                             {
                                 // The object count is at byte 6 and the objects start at byte 7.
                                 // Each object is an id byte, a length byte, and that many value
@@ -1084,7 +1078,7 @@ namespace Modbus
                                             char[] value_string = new char[c_id.length];
                                             // Each value byte becomes one char, so only
                                             // single-byte text comes out unchanged.
-                                            Array.Copy(response.ToArray(), (it + 2), value_string, 0, c_id.length);
+                                            Array.Copy(response, it + 2, value_string, 0, c_id.length);
                                             c_id.value = new string(value_string, 0, c_id.length);
                                             oid.Add(c_id);
                                             it = it + 2 + c_id.length;
@@ -1168,7 +1162,7 @@ namespace Modbus
                         /*If the response is not an exception pdu, proceed*/
                         if (response[0] != (byte)(response[0] | 0x80))
                         {
-                            if (response[0] == (byte)0x04)
+                            if (response[0] == 0x04)
                             {
                                 int num_bytes = response[1];
                                 int it = 2;

@@ -94,15 +94,12 @@ namespace Modbus
                                         {
 
                                             ushort crc = 0;
-                                            ushort smcrc = 0;
+                                            ushort sent_crc = 0;
 
                                             crc16.Initialize();
                                             // The last two buffered bytes are the sender's CRC,
                                             // high byte first, matching the order Send writes.
-                                            smcrc = (ushort)((RxBuffer[RxBufferIndex - 2] << 8) | (RxBuffer[RxBufferIndex - 1]));
-
-                                            string printrx;
-                                            printrx = BitConverter.ToString(RxBuffer, 0, RxBufferIndex); // Rx buffer includes CRC. We'll need this without the CRC to check the checksum
+                                            sent_crc = (ushort)((RxBuffer[RxBufferIndex - 2] << 8) | (RxBuffer[RxBufferIndex - 1]));
 
                                             // Calculate CRC
                                             RxBufferIndex -= 2;
@@ -117,7 +114,7 @@ namespace Modbus
                                             // A frame that fails the CRC or does not fit the
                                             // caller's array still returns 0 and resets the
                                             // buffer, so the next frame starts clean.
-                                            if ((RxBufferIndex <= data_length) && (crc == smcrc))
+                                            if ((RxBufferIndex <= data_length) && (crc == sent_crc))
                                             {
                                                 Array.Copy(RxBuffer, 0, data, 0, RxBufferIndex);
                                                 recv_length = RxBufferIndex;
@@ -238,8 +235,6 @@ namespace Modbus
             txBuffer[txIndex] = END_OF_FRAME; txIndex++;
             if(this.IsOpen)
             {
-                string printer;
-                printer = BitConverter.ToString(txBuffer, 0, txIndex);
                 try
                 {
                     Write(txBuffer, 0, txIndex);
