@@ -90,7 +90,7 @@ namespace AFDAU_Config_Tool.Tests
             unit.SoftwareVersion = "v1.2-rc2";
             Device device = new Device(modbus);
             List<byte> changed = new List<byte>();
-            device.DeviceIdentifcationChanged += changed.Add;
+            device.DeviceIdentificationChanged += changed.Add;
 
             Assert.True(device.Detect());
             Assert.Equal("Vendor Ltd", device.VendorName);

@@ -24,11 +24,11 @@ namespace AFDAU_Config_Tool
         /// <summary>
         /// Raised once per identification object received, with that object's id byte.
         /// </summary>
-        public event Action<byte> DeviceIdentifcationChanged;
+        public event Action<byte> DeviceIdentificationChanged;
 
         private void OnDeviceIdentificationChanged(byte id)
         {
-            DeviceIdentifcationChanged?.Invoke(id);
+            DeviceIdentificationChanged?.Invoke(id);
             DeviceId = id;
         }
         /// <summary>

@@ -97,7 +97,7 @@ namespace AFDAU_Config_Tool
             this.installer = new LoadFirmware(modbus);
 
             device = new Device(modbus);
-            device.DeviceIdentifcationChanged += OnDeviceIdentificationChanged;
+            device.DeviceIdentificationChanged += OnDeviceIdentificationChanged;
 
 
             paramsDelegate = new ParamsUpdated(UpdateTelemeteryParams);
@@ -223,8 +223,6 @@ namespace AFDAU_Config_Tool
                     // Enabling the new protocol happens last, after any conflict has been rejected
                     // and any previous holder of the port has been disabled.
                     rs232.Enable((RS232_PORTS)cb.Tag);
-
-                    ConfigProtocolModel model = (ConfigProtocolModel)this.PageConfigure.DataContext;
                 }
             }
 
@@ -237,7 +235,7 @@ namespace AFDAU_Config_Tool
         {
             ComboBox cb = sender as ComboBox;
 
-            DiscreteSensor discrete_sesnsor = cb.SelectedValue as DiscreteSensor;
+            DiscreteSensor discrete_sensor = cb.SelectedValue as DiscreteSensor;
 
             // The sensor that was previously selected is always released first, even when the new
             // choice is later rejected. A rejected choice therefore leaves this input with no
@@ -252,7 +250,7 @@ namespace AFDAU_Config_Tool
             {
                 // If the sensor already has an input, it is assigned to another GPI box. The Tag
                 // of each box is its DISCRETE_INPUTS value.
-                if (discrete_sesnsor.Input != DISCRETE_INPUTS.NONE)
+                if (discrete_sensor.Input != DISCRETE_INPUTS.NONE)
                 {
                     handle_selection_change = false;
                     cb.SelectedIndex = -1;
@@ -261,7 +259,7 @@ namespace AFDAU_Config_Tool
                     return;
                 }
 
-                discrete_sesnsor.Input = (DISCRETE_INPUTS)cb.Tag;
+                discrete_sensor.Input = (DISCRETE_INPUTS)cb.Tag;
             }
         }
 
@@ -431,9 +429,9 @@ namespace AFDAU_Config_Tool
         {
             Debug.WriteLine("Device Identification Changed from: " + device.DeviceId.ToString() + ", to: " + id.ToString());
 
-            // Only identification id 2 updates the shown firmware version. Other ids are logged
-            // and otherwise ignored.
-            if (id == 2)
+            // Only the software version object updates the shown firmware version. Other ids are
+            // logged and otherwise ignored.
+            if (id == (byte)ModbusClient.Device.Identification.ObjectIds.SOFTWARE_VERSION)
             {
                 DeviceFirmwareVersionLabel_UpdateText(device.FirmwareVersion);
             }
@@ -445,7 +443,7 @@ namespace AFDAU_Config_Tool
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            System.Windows.Data.CollectionViewSource serialPortViewSource = ((System.Windows.Data.CollectionViewSource)(this.FindResource("serialPortViewSource")));
+            this.FindResource("serialPortViewSource");
         }
 
 
@@ -690,13 +688,13 @@ namespace AFDAU_Config_Tool
                 {
                     using (Stream filestream = firmware_file.OpenFile())
                     {
-                        FileType.Afdau afduafile = new FileType.Afdau(filestream);
+                        FileType.Afdau afdau_file = new FileType.Afdau(filestream);
 
                         this.InstallFirmwareButton.IsEnabled = true;
 
-                        this.SelectedFirmwareVersionLabel.Text = FileType.Afdau.PrintVersion(afduafile.Version);
+                        this.SelectedFirmwareVersionLabel.Text = FileType.Afdau.PrintVersion(afdau_file.Version);
                         this.SelectedFirmwareVersionDeviceIdLabel.Visibility = Visibility.Visible;
-                        this.SelectedFirmwareVersionDeviceIdLabel.Text = "Device Id: " + afduafile.Device_id.ToString();
+                        this.SelectedFirmwareVersionDeviceIdLabel.Text = "Device Id: " + afdau_file.Device_id.ToString();
                     }
                 }
                 catch (FileNotFoundException)
@@ -960,12 +958,12 @@ namespace AFDAU_Config_Tool
 
         private void ConfigSaveButton_Click(object sender, RoutedEventArgs e)
         {
-            Microsoft.Win32.SaveFileDialog firmware_file = new Microsoft.Win32.SaveFileDialog();
-            firmware_file.FileName = "config";
-            firmware_file.DefaultExt = ".cfg";
-            firmware_file.Filter = "DRADEREX Config File (.cfg) | *.cfg";
+            Microsoft.Win32.SaveFileDialog config_file = new Microsoft.Win32.SaveFileDialog();
+            config_file.FileName = "config";
+            config_file.DefaultExt = ".cfg";
+            config_file.Filter = "DRADEREX Config File (.cfg) | *.cfg";
 
-            bool? showDialogResult = firmware_file.ShowDialog();
+            bool? showDialogResult = config_file.ShowDialog();
 
             if (showDialogResult == true)
             {
@@ -973,7 +971,7 @@ namespace AFDAU_Config_Tool
 
                 try
                 {
-                    File.WriteAllText(firmware_file.FileName, ProtocolDataModel.GetJSON());
+                    File.WriteAllText(config_file.FileName, ProtocolDataModel.GetJSON());
                 }
                 catch (Exception ex)
                 {
@@ -984,12 +982,12 @@ namespace AFDAU_Config_Tool
 
         private void ConfigOpenButton_Click(object sender, RoutedEventArgs e)
         {
-            Microsoft.Win32.OpenFileDialog firmware_file = new Microsoft.Win32.OpenFileDialog();
+            Microsoft.Win32.OpenFileDialog config_file = new Microsoft.Win32.OpenFileDialog();
 
-            firmware_file.DefaultExt = ".cfg";
-            firmware_file.Filter = "DRADEREX Config File (.cfg) | *.cfg";
+            config_file.DefaultExt = ".cfg";
+            config_file.Filter = "DRADEREX Config File (.cfg) | *.cfg";
 
-            bool? showDialogResult = firmware_file.ShowDialog();
+            bool? showDialogResult = config_file.ShowDialog();
 
             if (showDialogResult == true)
             {
@@ -997,7 +995,7 @@ namespace AFDAU_Config_Tool
 
                 try
                 {
-                    string Json = File.ReadAllText(firmware_file.FileName);
+                    string Json = File.ReadAllText(config_file.FileName);
                     config.LoadJson(Json);
                 }
                 catch (Exception)
@@ -1298,7 +1296,7 @@ namespace AFDAU_Config_Tool
                     // starts at offset 4. With header bytes 0x00 0x03 0x10 xx, three entries of 16
                     // characters each are read from the text that follows.
                     int file_no = (stream.ReadByte() << 8) | stream.ReadByte();
-                    int log_set_length = (int)stream.ReadByte();
+                    int log_set_length = stream.ReadByte();
                     stream.ReadByte();
 
                     string directory_string = (new StreamReader(stream, Encoding.ASCII)).ReadToEnd();
