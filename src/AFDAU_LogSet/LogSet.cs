@@ -108,7 +108,7 @@ namespace AFDAU_LogSet
                 // Try to create the directory.
                 else
                 {
-                    DirectoryInfo di = Directory.CreateDirectory(folder_path_base + device_id + "/" + Name);
+                    Directory.CreateDirectory(folder_path_base + device_id + "/" + Name);
                     Console.WriteLine("The directory was created successfully at {0}.", folder_path_base + "/" + device_id);
 
                 }
